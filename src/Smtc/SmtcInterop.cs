@@ -57,14 +57,14 @@ internal static class SmtcInterop
     /// </summary>
     public static Windows.Media.SystemMediaTransportControls? GetForWindow(nint hwnd)
     {
-        if (hwnd == nint.Zero)
+        if (hwnd == IntPtr.Zero)
         {
             return null;
         }
 
         const string className = "Windows.Media.SystemMediaTransportControls";
         // The length is in UTF-16 code units, which string.Length gives directly.
-        if (WindowsCreateString(className, className.Length, out nint classHandle) != 0 || classHandle == nint.Zero)
+        if (WindowsCreateString(className, className.Length, out nint classHandle) != 0 || classHandle == IntPtr.Zero)
         {
             return null;
         }
@@ -72,7 +72,7 @@ internal static class SmtcInterop
         try
         {
             Guid interopIid = InteropGuid;
-            if (RoGetActivationFactory(classHandle, ref interopIid, out nint factoryPtr) != 0 || factoryPtr == nint.Zero)
+            if (RoGetActivationFactory(classHandle, ref interopIid, out nint factoryPtr) != 0 || factoryPtr == IntPtr.Zero)
             {
                 return null;
             }
@@ -82,7 +82,7 @@ internal static class SmtcInterop
                 var interop = (ISystemMediaTransportControlsInterop)Marshal.GetObjectForIUnknown(factoryPtr);
                 Guid inspectableIid = IInspectableGuid;
                 int hr = interop.GetForWindow(hwnd, ref inspectableIid, out nint nativePtr);
-                if (hr != 0 || nativePtr == nint.Zero)
+                if (hr != 0 || nativePtr == IntPtr.Zero)
                 {
                     return null;
                 }

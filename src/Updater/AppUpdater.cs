@@ -194,8 +194,8 @@ public sealed class AppUpdater : IDisposable
             long lastReportMs = -200;
 
             using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using (var netStream = await resp.Content.ReadAsStreamAsync(ct))
-            await using (var fs = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true))
+            using (var netStream = await resp.Content.ReadAsStreamAsync(ct))
+            using (var fs = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true))
             {
                 byte[] buffer = new byte[65536];
                 int read;
