@@ -1,0 +1,97 @@
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using Callevia.Desktop.Tray;
+using Callevia.Desktop.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Callevia.Desktop.Tests;
+
+/// <summary>
+/// Drives the window as Program.cs starts it, through the real tray menu.
+/// </summary>
+public class MainFormTests
+{
+    private static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    private static ToolStripMenuItem Item(MainForm form, string name) => Field<ToolStripMenuItem>(Field<TrayIconManager>(form, "_tray"), name);
+
+    [Fact]
+    public void TrayPlayAndNext_ReachPlayerAndFollowItsState()
+    {
+        using var form = new MainForm("callevia://track/42");
+        form.Show();
+        var player = Field<PlayerView>(form, "_player");
+        Assert.Contains("callevia://track/42", player.Text);
+        Assert.Equal("Полярный экспресс — Северное сияние", Item(form, "_itemTrackInfo").Text);
+
+        Item(form, "_itemPlayPause").PerformClick();
+        Assert.True(player.IsPlaying);
+        Assert.Equal("⏸  Пауза", Item(form, "_itemPlayPause").Text);
+
+        Item(form, "_itemNext").PerformClick();
+        Assert.Equal("Летний дождь", player.Current.Title);
+        Assert.Equal("Лёгкий бриз — Летний дождь", Item(form, "_itemTrackInfo").Text);
+
+        Item(form, "_itemPrev").PerformClick();
+        Item(form, "_itemPrev").PerformClick();
+        Assert.Equal("Ночной город", player.Current.Title);
+        Item(form, "_itemPlayPause").PerformClick();
+        Assert.Equal("▶  Воспроизведение", Item(form, "_itemPlayPause").Text);
+    }
+
+    [Fact]
+    public void TrayDiscordItem_FlipsItsTick()
+    {
+        using var form = new MainForm(null);
+        form.Show();
+
+        Item(form, "_itemDiscord").PerformClick();
+        Assert.Equal("    Активность в Discord", Item(form, "_itemDiscord").Text);
+        Item(form, "_itemDiscord").PerformClick();
+        Assert.Equal("✓  Активность в Discord", Item(form, "_itemDiscord").Text);
+    }
+
+    [Fact]
+    public void CloseHidesToTray_RestoreShows_ExitDisposesTray()
+    {
+        var form = new MainForm(null);
+        form.Show();
+        var tray = Field<TrayIconManager>(form, "_tray");
+
+        form.Close();
+        Assert.False(form.Visible);
+        Assert.False(form.IsDisposed);
+
+        Item(form, "_itemShow").PerformClick();
+        Assert.True(form.Visible);
+
+        Item(form, "_itemExit").PerformClick();
+        Assert.True(form.IsDisposed);
+        Assert.True(Field<bool>(tray, "_isDisposed"));
+    }
+
+    [Fact]
+    public void UpdateTrack_CapsMenuLineAndTooltip()
+    {
+        using var tray = new TrayIconManager(SystemIcons.Application);
+        var trackInfo = Field<ToolStripMenuItem>(tray, "_itemTrackInfo");
+        var notifyIcon = Field<NotifyIcon>(tray, "_notifyIcon");
+
+        tray.UpdateTrack(new string('t', 60), "Artist", true);
+        Assert.Equal(("Artist — " + new string('t', 28) + "...").Length, trackInfo.Text.Length);
+        Assert.EndsWith("...", trackInfo.Text);
+        Assert.Equal(63, notifyIcon.Text.Length);
+        Assert.EndsWith("...", notifyIcon.Text);
+
+        tray.UpdateTrack(" ", "", false);
+        Assert.Equal("Callevia", trackInfo.Text);
+        Assert.Equal("Callevia: Callevia", notifyIcon.Text);
+
+        tray.UpdateTrack("", "Artist", false);
+        Assert.Equal("Artist — ", trackInfo.Text);
+    }
+}
