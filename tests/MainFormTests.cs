@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using Callevia.Desktop.Smtc;
 using Callevia.Desktop.Tray;
 using Callevia.Desktop.UI;
 using Xunit;
@@ -41,6 +42,27 @@ public class MainFormTests
         Assert.Equal("Ночной город", player.Current.Title);
         Item(form, "_itemPlayPause").PerformClick();
         Assert.Equal("▶  Воспроизведение", Item(form, "_itemPlayPause").Text);
+    }
+
+    [Fact]
+    public void MediaControlButtons_ReachPlayer()
+    {
+        using var form = new MainForm(null);
+        form.Show();
+        var smtc = Field<SmtcManager>(form, "_smtc");
+        var player = Field<PlayerView>(form, "_player");
+        // Without the Windows Runtime the controls are unavailable; their buttons are raised by hand.
+        Assert.False(smtc.IsAvailable);
+        var buttons = Field<Action<string>>(smtc, "MediaCommandReceived");
+
+        foreach (string command in new[] { "play", "next", "pause", "play" })
+            buttons(command);
+        Application.DoEvents();
+        Assert.Equal(("Летний дождь", true), (player.Current.Title, player.IsPlaying));
+
+        buttons("stop");
+        Application.DoEvents();
+        Assert.False(player.IsPlaying);
     }
 
     [Fact]
