@@ -27,14 +27,24 @@ public class UpdateFlowTests : IDisposable
 
     private UpdateInfo Info(string sha256) => new("1.1.0", "1.0.0", "", InstallerUrl, sha256, 0);
 
+    private static Func<HttpResponseMessage> Manifest(string version) => () => new HttpResponseMessage(HttpStatusCode.OK)
+    {
+        Content = new StringContent($"{{\"windows\": {{\"version\": \"{version}\", \"downloadUrl\": \"{InstallerUrl}\", \"sha256\": \"AB\"}}}}")
+    };
+
+    private string WriteInstaller(string name)
+    {
+        Directory.CreateDirectory(UpdatesDir);
+        string path = Path.Combine(UpdatesDir, name);
+        File.WriteAllBytes(path, _installer);
+        return path;
+    }
+
     [Fact]
     public async Task Check_FallsBackToLegacyHostWhenPrimaryFails()
     {
         _server.Routes[AppUpdater.PrimaryVersionUrl] = () => new HttpResponseMessage(HttpStatusCode.InternalServerError);
-        _server.Routes[AppUpdater.FallbackVersionUrl] = () => new HttpResponseMessage(HttpStatusCode.OK)
-        {
-            Content = new StringContent($"{{\"windows\": {{\"version\": \"1.1.0\", \"downloadUrl\": \"{InstallerUrl}\", \"sha256\": \"AB\"}}}}")
-        };
+        _server.Routes[AppUpdater.FallbackVersionUrl] = Manifest("1.1.0");
         using var updater = new AppUpdater(_appDataDir, "1.0.0", _server);
 
         var info = await updater.CheckForUpdatesAsync();
@@ -46,19 +56,14 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public async Task Check_ClearsUpdatesFolderOnlyWhenManifestOffersNothingNewer()
     {
-        Directory.CreateDirectory(UpdatesDir);
-        string stale = Path.Combine(UpdatesDir, "Callevia-Setup-1.0.0.msi");
-        File.WriteAllBytes(stale, _installer);
+        string stale = WriteInstaller("Callevia-Setup-1.0.0.msi");
         using var updater = new AppUpdater(_appDataDir, "1.0.0", _server);
 
         // Neither host answers: no manifest, so the folder is left alone.
         Assert.Null(await updater.CheckForUpdatesAsync());
         Assert.True(File.Exists(stale));
 
-        _server.Routes[AppUpdater.PrimaryVersionUrl] = () => new HttpResponseMessage(HttpStatusCode.OK)
-        {
-            Content = new StringContent($"{{\"windows\": {{\"version\": \"1.0.0\", \"downloadUrl\": \"{InstallerUrl}\", \"sha256\": \"AB\"}}}}")
-        };
+        _server.Routes[AppUpdater.PrimaryVersionUrl] = Manifest("1.0.0");
         Assert.Null(await updater.CheckForUpdatesAsync());
         Assert.Empty(Directory.GetFiles(UpdatesDir));
     }
@@ -98,9 +103,7 @@ public class UpdateFlowTests : IDisposable
     [Fact]
     public async Task Download_ReusesVerifiedInstallerWithoutRequest()
     {
-        Directory.CreateDirectory(UpdatesDir);
-        string cached = Path.Combine(UpdatesDir, "Callevia-Setup-1.1.0.msi");
-        File.WriteAllBytes(cached, _installer);
+        string cached = WriteInstaller("Callevia-Setup-1.1.0.msi");
         using var updater = new AppUpdater(_appDataDir, "1.0.0", _server);
 
         string path = await updater.DownloadUpdateAsync(Info(Sha256Hex(_installer)), _ => { });
