@@ -63,8 +63,9 @@ internal static class Program
 
                 try
                 {
-                    // BeginInvoke marshals the restore onto the UI thread; it throws once the
-                    // handle is gone, which ends the loop.
+                    // BeginInvoke marshals the restore onto the UI thread; it throws before the
+                    // handle is created and once the form is disposed, and only the latter ends
+                    // the loop.
                     mainForm.BeginInvoke(new Action(() =>
                     {
                         if (mainForm.WindowState == FormWindowState.Minimized)
@@ -74,7 +75,7 @@ internal static class Program
                         mainForm.BringToFront();
                     }));
                 }
-                catch { break; }
+                catch { if (mainForm.IsDisposed) break; }
             }
         }) { IsBackground = true, Name = "WakeUpListener" };
         wakeThread.Start();

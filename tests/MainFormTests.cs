@@ -28,6 +28,8 @@ public class MainFormTests
         var player = Field<PlayerView>(form, "_player");
         Assert.Contains("callevia://track/42", player.Text);
         Assert.Equal("Полярный экспресс — Северное сияние", Item(form, "_itemTrackInfo").Text);
+        // The items take their text colour from the menu, light on its dark background.
+        Assert.True(Item(form, "_itemPlayPause").Owner.ForeColor.GetBrightness() > 0.5f);
 
         Item(form, "_itemPlayPause").PerformClick();
         Assert.True(player.IsPlaying);
@@ -94,6 +96,28 @@ public class MainFormTests
         Item(form, "_itemExit").PerformClick();
         Assert.True(form.IsDisposed);
         Assert.True(Field<bool>(tray, "_isDisposed"));
+    }
+
+    [Fact]
+    public void WakeDuringStart_LaterWakeStillRestoresWindow()
+    {
+        // Signalled before the first copy has its window, as a second launch racing its start.
+        using var wake = new EventWaitHandle(true, EventResetMode.AutoReset, "CalleviaDesktop_WakeUp_Event");
+        var main = typeof(MainForm).Assembly.GetType("Callevia.Desktop.Program")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var firstCopy = new Thread(() => main.Invoke(null, new object[] { new string[0] }));
+        firstCopy.SetApartmentState(ApartmentState.STA);
+        firstCopy.Start();
+        MainForm? form = null;
+        for (int i = 0; i < 100 && !(form?.Visible ?? false); i++, Thread.Sleep(50))
+            form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+
+        form!.Invoke(new Action(form.Close));
+        wake.Set();
+        for (int i = 0; i < 100 && !form.Visible; i++) Thread.Sleep(50);
+        bool restored = form.Visible;
+        form.Invoke(new Action(() => Item(form, "_itemExit").PerformClick()));
+        firstCopy.Join();
+        Assert.True(restored);
     }
 
     [Fact]

@@ -210,9 +210,13 @@ public sealed class SmtcManager : IDisposable
             return;
         }
 
-        _isDisposed = true;
-        // Invalidates any metadata task still in flight.
-        Interlocked.Increment(ref _metadataGeneration);
+        // Taking the lock waits out a metadata update already under way.
+        lock (_metadataUpdateLock)
+        {
+            _isDisposed = true;
+            // Invalidates any metadata task still in flight.
+            Interlocked.Increment(ref _metadataGeneration);
+        }
 
         if (_smtc is not null)
         {

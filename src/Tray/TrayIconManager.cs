@@ -37,7 +37,8 @@ public sealed class TrayIconManager : IDisposable
         _contextMenu = new ContextMenuStrip
         {
             Renderer = new ToolStripProfessionalRenderer(new DarkColorTable()),
-            ShowImageMargin = false
+            ShowImageMargin = false,
+            ForeColor = Color.FromArgb(230, 230, 235)
         };
 
         _itemTrackInfo = new ToolStripMenuItem("Callevia")
@@ -153,6 +154,7 @@ public sealed class TrayIconManager : IDisposable
         _notifyIcon.Visible = false;
         _notifyIcon.Dispose();
         _contextMenu.Dispose();
+        _itemShow.Font.Dispose();
     }
 
     /// <summary>

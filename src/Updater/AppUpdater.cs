@@ -126,7 +126,7 @@ public sealed class AppUpdater : IDisposable
             string sha256 = w.TryGetProperty("sha256", out var sh) ? (sh.GetString() ?? "").Trim() : "";
             // A missing or non-integer size becomes 0, which the download treats as unknown when
             // Content-Length is also absent.
-            long size = w.TryGetProperty("size", out var sz) && sz.TryGetInt64(out long n) ? n : 0L;
+            long size = w.TryGetProperty("size", out var sz) && sz.ValueKind == JsonValueKind.Number && sz.TryGetInt64(out long n) ? n : 0L;
 
             if (string.IsNullOrEmpty(serverVersion) || string.IsNullOrEmpty(sha256) || !IsTrustedServerUrl(downloadUrl)) return null;
 
