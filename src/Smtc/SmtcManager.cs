@@ -150,7 +150,7 @@ public sealed class SmtcManager : IDisposable
                     }
 
                     SystemMediaTransportControlsDisplayUpdater updater = _smtc.DisplayUpdater;
-                    updater.Type = Windows.Media.MediaPlaybackType.Music;
+                    updater.Type = MediaPlaybackType.Music;
                     updater.MusicProperties.Title = title;
                     updater.MusicProperties.Artist = artist;
                     updater.MusicProperties.AlbumTitle = album;

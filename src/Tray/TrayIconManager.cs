@@ -60,7 +60,7 @@ public sealed class TrayIconManager : IDisposable
 
         _itemShow = new ToolStripMenuItem("Развернуть Callevia", null, (_, _) => RestoreWindowRequested?.Invoke())
         {
-            Font = new Font(_contextMenu.Font, System.Drawing.FontStyle.Bold)
+            Font = new Font(_contextMenu.Font, FontStyle.Bold)
         };
 
         _itemExit = new ToolStripMenuItem("Выход", null, (_, _) => ExitRequested?.Invoke());

@@ -67,7 +67,7 @@ public sealed class AppUpdater : IDisposable
         // an old manifest.
         string primaryUrl = $"{PrimaryVersionUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
         using var req = new HttpRequestMessage(HttpMethod.Get, primaryUrl);
-        req.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
+        req.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
 
         // Try the primary host first; fall back to the legacy host on any failure
         // (DNS, TLS, non-success status) rather than declaring "no update" outright.
@@ -85,7 +85,7 @@ public sealed class AppUpdater : IDisposable
             {
                 string fbUrl = $"{FallbackVersionUrl}?t={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";
                 using var fbReq = new HttpRequestMessage(HttpMethod.Get, fbUrl);
-                fbReq.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
+                fbReq.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
                 var fbResp = await _http.SendAsync(fbReq, HttpCompletionOption.ResponseContentRead, reqCts.Token);
                 if (fbResp.IsSuccessStatusCode) resp = fbResp; else fbResp.Dispose();
             }
@@ -178,7 +178,7 @@ public sealed class AppUpdater : IDisposable
             string separator = info.DownloadUrl.Contains('?') ? "&" : "?";
             string noCacheUrl = info.DownloadUrl + separator + "t=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             using var req = new HttpRequestMessage(HttpMethod.Get, noCacheUrl);
-            req.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
+            req.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
 
             using var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
             if (!resp.IsSuccessStatusCode)
@@ -216,7 +216,7 @@ public sealed class AppUpdater : IDisposable
                         // Capped at 100 because the server may send more bytes than the manifest
                         // size, e.g. 12 MB loaded of 10 MB gives 100.
                         int pct = total > 0 ? (int)Math.Min(100, (loaded * 100 / total)) : -1;
-                        string text = pct >= 0 ? $"Загрузка… {pct}%" : $"Загрузка…";
+                        string text = pct >= 0 ? $"Загрузка… {pct}%" : "Загрузка…";
                         onProgress?.Invoke(new UpdateProgress("downloading", pct, loaded, total, Text: text));
                     }
                 }
